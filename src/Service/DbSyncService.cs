@@ -9,7 +9,6 @@ using System.Text;
 using Licencas.Cliente.Api.Models;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
-using PxLibrary.Models;
 
 namespace Licencas.Cliente.Api.Service
 {
@@ -132,7 +131,7 @@ namespace Licencas.Cliente.Api.Service
                 }
                 string strDirDown = dirDownCompleto;
                 var arquivo = CaminhoNaPasta(dirDownCompleto, item.nome);
-                var rF_getData = Encoding.Default.GetBytes(result[1]);
+                var rF_getData = Encoding.Latin1.GetBytes(result[1]);
                 System.IO.File.WriteAllBytes(arquivo, rF_getData);
                 string shaCalculado = CalcularSHA256Arquivo(arquivo);
                 string shaDownload = result[3].ToString();
@@ -144,7 +143,7 @@ namespace Licencas.Cliente.Api.Service
                 DataRow dr0 = _conexaoDBService.execConsulta("select gr_obj_v from gr_obj where gr_obj_nome='" + EscaparSql(item.nome) + "'");
                 string sql = "";
                 string strData = _encryptDecryptService.EncodeBase64(_utilitarioService.ObterDiaMes());
-                string textoHash = item.nome.ToLower() + item.versao + item.path + strData + Encoding.Default.GetString(rF_getData).Replace("\0", "");
+                string textoHash = item.nome.ToLower() + item.versao + item.path + strData + Encoding.Latin1.GetString(rF_getData).Replace("\0", "");
                 string hash = _encryptDecryptService.GerarSha5(textoHash);
                 string blob = "@blob";
                 if (_conexaoDBService._tipoBanco.ToUpper().Equals("ODBC"))

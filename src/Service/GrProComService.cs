@@ -1,6 +1,5 @@
 using System;
 using Licencas.Cliente.Api.Models;
-using PxLibrary;
 using System.Data;
 
 namespace Licencas.Cliente.Api.Service

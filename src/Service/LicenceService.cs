@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Licencas.Cliente.Api.Models;
-using PxLibrary;
 using Licencas.Cliente.Api.Conversao;
 
 namespace Licencas.Cliente.Api.Service
@@ -152,7 +151,7 @@ namespace Licencas.Cliente.Api.Service
                 requestDados.Add("Authorization", "Bearer " + _jwtService._jwtResponse.access_token);
                 var result = _utilitarioService.requisicao(endpoint, "GET", "application/json",
                     "*/*", "", requestDados);
-                Byte[] latin1 = System.Text.Encoding.Default.GetBytes(result[1]);
+                Byte[] latin1 = System.Text.Encoding.Latin1.GetBytes(result[1]);
                 result[1] = System.Text.Encoding.UTF8.GetString(latin1);
                 if (result[0].ToUpper().Equals("OK"))
                 {

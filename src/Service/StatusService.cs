@@ -689,7 +689,7 @@ namespace Licencas.Cliente.Api.Service
 
         public bool AtualizarStatusClienteItem(StatusRequest produtoItem)
         {
-            string strComando = "select gr_pro_id, gr_pro_pixeonid, gr_pro_nome, gr_pro_cod, gr_pro_vm, gr_pro_pct, gr_pro_cmt, gr_pro_bm, gr_pro_lem, gr_pro_pm, gr_pro_duc, gr_pro_dus, gr_pro_st, gr_pro_timer_minutos_alerta, gr_pro_key, gr_pro_last" +
+            string strComando = "select gr_pro_id, gr_pro_pixeonid, gr_pro_nome, gr_pro_cod, gr_pro_vm, gr_pro_pct, gr_pro_cmt, gr_pro_bm, gr_pro_lem, gr_pro_pm, gr_pro_duc, gr_pro_dus, gr_pro_st, gr_pro_timer_minutos_alerta, gr_pro_key, gr_pro_last, gr_pro_licenca" +
             " from gr_pro where gr_pro_pixeonid='" + Sql(produtoItem.velvibexId) + "'";
             DataRow dr = _conexaoDBService.execConsulta(strComando);
             GrPro grpro = new GrPro(dr);

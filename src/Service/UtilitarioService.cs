@@ -134,7 +134,7 @@ namespace Licencas.Cliente.Api.Service
 
                     // cria os objetos para leitura do Stream
                     using (Stream dataStream = Response.GetResponseStream())
-                    using (var reader = new StreamReader(dataStream, Encoding.Default))
+                    using (var reader = new StreamReader(dataStream, Encoding.Latin1, false))
                     {
                         // busca a resposta da conexão em um texto
                         XmlRetorno[0] = "ok";
@@ -196,12 +196,12 @@ namespace Licencas.Cliente.Api.Service
         public string GetIniValue(string path, string ini_ing_cod, string ini_cod, string defaultValue)
         {
 
-            Ini objIni = new Ini(path);
+            IniReader objIni = new IniReader(path);
             string ini_valor = "";
 
             if (objIni != null)
             {
-                ini_valor = objIni.ProfileString(ini_ing_cod, ini_cod, defaultValue);
+                ini_valor = objIni.GetValue(ini_cod, ini_ing_cod, defaultValue);
             }
 
             if (ini_valor == null || ini_valor.Trim().Length == 0)

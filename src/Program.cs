@@ -1,0 +1,25 @@
+using Licencas.Cliente.Api.Middleware;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Licencas.Cliente.Api
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
+            builder.Services.AddControllers();
+            builder.Services.AddEndpointsApiExplorer();
+            builder.Services.AddSwaggerGen();
+
+            WebApplication app = builder.Build();
+            app.UseSwaggerAuthorized();
+            app.UseSwagger();
+            app.UseSwaggerUI();
+            app.MapControllers();
+            app.QuartzStart();
+            app.Run();
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using Quartz.Impl.Matchers;
+using Xunit;
+
+namespace Licencas.Cliente.Api.Tests
+{
+    [Collection("Servicos")]
+    public class ServicoTests
+    {
+        private readonly Ambiente _ambiente;
+
+        public ServicoTests(Ambiente ambiente)
+        {
+            _ambiente = ambiente;
+        }
+
+        [Fact]
+        public void GetSmart_RespondeGerenciadorDeLicencas()
+        {
+            HttpResponseMessage resposta = _ambiente.Http.GetAsync("/smart").Result;
+            Assert.Equal(HttpStatusCode.OK, resposta.StatusCode);
+            Assert.Equal("Gerenciador de Licenças!", resposta.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void Health_RespondeNomeEVersao()
+        {
+            string corpo = _ambiente.Http.GetStringAsync("/smart/health").Result;
+            Assert.Equal(Constantes.nome + " ativo. Versão: " + Constantes.versao, corpo);
+        }
+
+        [Theory]
+        [InlineData(null, HttpStatusCode.Unauthorized)]
+        [InlineData("smart:errada", HttpStatusCode.Unauthorized)]
+        [InlineData("smart:SWAGGER_PASSWORD", HttpStatusCode.OK)]
+        public void Swagger_SoComCredenciaisBasic(string credenciais, HttpStatusCode esperado)
+        {
+            HttpRequestMessage pedido = new HttpRequestMessage(HttpMethod.Get, "/swagger/index.html");
+            if (credenciais != null)
+            {
+                pedido.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credenciais)));
+            }
+            HttpResponseMessage resposta = _ambiente.Http.SendAsync(pedido).Result;
+            Assert.Equal(esperado, resposta.StatusCode);
+            if (esperado == HttpStatusCode.OK)
+            {
+                Assert.Contains("swagger-ui", resposta.Content.ReadAsStringAsync().Result);
+            }
+            else
+            {
+                Assert.Equal("Basic", resposta.Headers.WwwAuthenticate.Single().Scheme);
+            }
+        }
+
+        [Fact]
+        public void QuartzStart_AgendaOsJobsDeCadaConexao()
+        {
+            string[] jobs = _ambiente.AgendadorServico.GetJobKeys(GroupMatcher<Quartz.JobKey>.AnyGroup()).Result.Select(j => j.Name).ToArray();
+            foreach (string job in new[] { "VerificarVersaoCliente", "VerificarInformacoesCliente", "VerificarPendenciaSyncRelease", "VerificarCallBack", "VerificarColetaErr" })
+            {
+                Assert.Contains("job" + job + "1", jobs);
+            }
+        }
+    }
+}
