@@ -13,8 +13,8 @@ if ! command -v pg_ctlcluster >/dev/null || ! command -v odbcinst >/dev/null || 
     DEBIAN_FRONTEND=noninteractive $sudo_cmd apt-get install -y -qq postgresql unixodbc odbc-postgresql >/dev/null
 fi
 
-versao="$(ls /etc/postgresql | sort -V | tail -n 1)"
-[ -n "$versao" ] || { $sudo_cmd pg_createcluster --start 15 main; versao=15; }
+versao="$(ls /usr/lib/postgresql | sort -V | tail -n 1)"
+pg_lsclusters -h | grep -q "^$versao *main " || $sudo_cmd pg_createcluster "$versao" main
 $sudo_cmd pg_ctlcluster "$versao" main start 2>/dev/null || true
 for i in $(seq 1 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
 
@@ -34,5 +34,5 @@ Database=$nome
 INI
 $sudo_cmd mv "$odbc.tmp" "$odbc"
 
-PGPASSWORD=licencas psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U licencas -d "$nome" -f "$raiz/src/Banco/schema.sql"
+PGPASSWORD=licencas PGOPTIONS="-c client_min_messages=warning" psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U licencas -d "$nome" -f "$raiz/src/Banco/schema.sql"
 echo "Banco $nome pronto (DSN $nome)."

@@ -10,7 +10,6 @@ namespace Licencas.Cliente.Api
         {
             WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
             builder.Services.AddControllers();
-            builder.Services.AddEndpointsApiExplorer();
             builder.Services.AddSwaggerGen();
 
             WebApplication app = builder.Build();

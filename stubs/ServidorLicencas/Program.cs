@@ -130,7 +130,7 @@ namespace ServidorLicencas
             });
             #endregion
 
-            app.MapFallback(() => Results.StatusCode(403));
+            app.Map("{**caminho}", () => Results.StatusCode(403));
             return app;
         }
 
