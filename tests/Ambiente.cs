@@ -29,6 +29,7 @@ namespace Licencas.Cliente.Api.Tests
     // O serviço como o README o sobe, contra o banco licencas_teste (ODBC) e o substituto dos servidores remotos.
     public class Ambiente : IDisposable
     {
+        public static readonly string[] Jobs = { "VerificarVersaoCliente", "VerificarInformacoesCliente", "VerificarPendenciaSyncRelease", "VerificarCallBack", "VerificarColetaErr" };
         public const string Cliente = "CLIENTE-0001";
         public const string UrlSubstituto = "http://127.0.0.1:5091";
         public const string UrlFalso = "http://127.0.0.1:5092";
@@ -59,12 +60,16 @@ namespace Licencas.Cliente.Api.Tests
 
             _servico = new WebApplicationFactory<Program>();
             Http = _servico.CreateClient();
-            // Os jobs que o QuartzStart dispara ao subir rodam uma vez; depois o agendador do serviço fica parado
-            // para que cada teste dispare os seus.
+            // Os jobs que o QuartzStart agenda disparam ao subir; quando todos rodaram, o agendador do serviço
+            // fica parado para que cada teste dispare os seus.
             AgendadorServico = new StdSchedulerFactory().GetScheduler().Result;
-            for (int i = 0; i < 100 && !AgendadorServico.IsStarted; i++) Thread.Sleep(50);
+            for (int i = 0, quietos = 0; i < 600 && quietos < 3; i++)
+            {
+                Thread.Sleep(100);
+                bool dispararam = Jobs.All(j => AgendadorServico.GetTrigger(new TriggerKey("trigger" + j + "1", "grupo" + j)).Result?.GetPreviousFireTimeUtc() != null);
+                quietos = dispararam && AgendadorServico.GetCurrentlyExecutingJobs().Result.Count == 0 ? quietos + 1 : 0;
+            }
             AgendadorServico.Standby().Wait();
-            while (AgendadorServico.GetCurrentlyExecutingJobs().Result.Count > 0) Thread.Sleep(50);
 
             _agendadorTestes = new StdSchedulerFactory(new NameValueCollection { { "quartz.scheduler.instanceName", "Testes" } }).GetScheduler().Result;
             _agendadorTestes.Start().Wait();
@@ -89,7 +94,7 @@ namespace Licencas.Cliente.Api.Tests
                 Banco.Execute("delete from " + tabela);
             }
             string exemplo = File.ReadAllText(Path.Combine(Raiz, "stubs", "ServidorLicencas", "exemplo.sql"));
-            foreach (string comando in exemplo.Split(';').Where(c => c.Contains("from") || c.Contains("values")))
+            foreach (string comando in exemplo.Split(';').Where(c => !string.IsNullOrWhiteSpace(c)))
             {
                 Banco.Execute(comando.Replace("127.0.0.1:5090", "127.0.0.1:5091"));
             }

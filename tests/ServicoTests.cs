@@ -61,7 +61,7 @@ namespace Licencas.Cliente.Api.Tests
         public void QuartzStart_AgendaOsJobsDeCadaConexao()
         {
             string[] jobs = _ambiente.AgendadorServico.GetJobKeys(GroupMatcher<Quartz.JobKey>.AnyGroup()).Result.Select(j => j.Name).ToArray();
-            foreach (string job in new[] { "VerificarVersaoCliente", "VerificarInformacoesCliente", "VerificarPendenciaSyncRelease", "VerificarCallBack", "VerificarColetaErr" })
+            foreach (string job in Ambiente.Jobs)
             {
                 Assert.Contains("job" + job + "1", jobs);
             }
