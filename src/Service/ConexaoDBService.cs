@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.Odbc;
@@ -79,7 +80,7 @@ namespace Licencas.Cliente.Api.Service
             using (DbCommand comando = conexao.CreateCommand())
             {
                 comando.CommandText = dtoUpdate.query;
-                foreach (Parametro parametro in (dtoUpdate.parametros ?? new System.Collections.Generic.List<Parametro>()).OrderBy(p => p.ordem))
+                foreach (Parametro parametro in (dtoUpdate.parametros ?? new List<Parametro>()).OrderBy(p => p.ordem))
                 {
                     DbParameter dbParametro = comando.CreateParameter();
                     dbParametro.ParameterName = parametro.coluna;
