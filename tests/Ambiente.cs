@@ -48,6 +48,7 @@ namespace Licencas.Cliente.Api.Tests
             config["MultiConexoes"][0]["dsn"] = "licencas_teste";
             config["MultiConexoes"][0]["database"] = "licencas_teste";
             config["DbSyncApiUrl"] = UrlSubstituto;
+            config.Remove("TimerVerificarCallBack");
             GravarConfig(config);
             Conexao = Constantes.MultiConexoes.Single();
             Banco = new ConexaoDBService(Conexao);
@@ -154,11 +155,11 @@ namespace Licencas.Cliente.Api.Tests
         }
 
         // Dispara um job como o QuartzService o agenda e espera que termine.
-        public void Executar<TJob>(string urlAutoCall = "") where TJob : IJob
+        public void Executar<TJob>(string urlAutoCall = "", int contador = 1) where TJob : IJob
         {
             IJobDetail job = JobBuilder.Create<TJob>()
                 .UsingJobData("conexao", JsonConvert.SerializeObject(Conexao))
-                .UsingJobData("contador", 1)
+                .UsingJobData("contador", contador)
                 .UsingJobData("UrlAutoCall", urlAutoCall)
                 .Build();
             _agendadorTestes.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build()).Wait();

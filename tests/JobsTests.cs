@@ -151,17 +151,21 @@ namespace Licencas.Cliente.Api.Tests
             Assert.Equal(config.ToString(), Ambiente.LerConfig().ToString());
         }
 
+        private void Erro(int seq, DateTime dthr)
+        {
+            _ambiente.Sql("insert into err (err_seq, err_numero, err_mensagem, err_dthr, err_aplic, err_usr_smart, err_computador, err_versao, err_msg_longa) values (?, ?, ?, ?, ?, ?, ?, ?, ?)",
+                seq, 100 + seq, "erro " + seq, dthr, "smart", "usuario", "estacao", "5.2", "detalhe");
+        }
+
         [Fact]
-        public void VerificarColetaErr_EnviaSoOsErrosNovosEAvancaAData()
+        public void VerificarColetaErr_EnviaSoOsErrosNovosEAvancaADataDeCadaConexao()
         {
             _ambiente.Limpar();
             DateTime corte = DateTime.Now.AddHours(-1);
-            Ambiente.Configurar("UltimaExecucaoTimerColetaErr", corte.ToString("yyyy-MM-dd HH:mm:ss.fff"));
-            foreach (int seq in new[] { 1, 2 })
-            {
-                _ambiente.Sql("insert into err (err_seq, err_numero, err_mensagem, err_dthr, err_aplic, err_usr_smart, err_computador, err_versao, err_msg_longa) values (?, ?, ?, ?, ?, ?, ?, ?, ?)",
-                    seq, 100 + seq, "erro " + seq, corte.AddMinutes(seq == 1 ? -5 : 5), "smart", "usuario", "estacao", "5.2", "detalhe");
-            }
+            Ambiente.Configurar("UltimaExecucaoTimerColetaErr1", corte.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+            Ambiente.Configurar("UltimaExecucaoTimerColetaErr2", corte.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+            Erro(1, corte.AddMinutes(-5));
+            Erro(2, corte.AddMinutes(5));
             int antes = _ambiente.Recebidos("coletar-err").Length;
             DateTime inicio = DateTime.Now.AddSeconds(-1);
 
@@ -170,7 +174,30 @@ namespace Licencas.Cliente.Api.Tests
             string enviado = _ambiente.Recebidos("coletar-err").Skip(antes).Single();
             Assert.Contains("\"err_seq\":2", enviado);
             Assert.Contains("\"err_pixeonid\":\"" + Ambiente.Cliente + "\"", enviado);
-            Assert.True(DateTime.Parse((string)Ambiente.LerConfig()["UltimaExecucaoTimerColetaErr"]) >= inicio);
+            Assert.True(DateTime.Parse((string)Ambiente.LerConfig()["UltimaExecucaoTimerColetaErr1"]) >= inicio);
+
+            // A segunda conexão guarda a sua própria data: a execução da primeira não lhe tira os erros.
+            _ambiente.Executar<VerificarColetaErr>(contador: 2);
+            Assert.Contains("\"err_seq\":2", _ambiente.Recebidos("coletar-err").Skip(antes + 1).Single());
+        }
+
+        [Fact]
+        public void VerificarColetaErr_ServidorForaDoArNaoAvancaAData()
+        {
+            _ambiente.Limpar();
+            string corte = DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss.fff");
+            Ambiente.Configurar("UltimaExecucaoTimerColetaErr1", corte);
+            Erro(3, DateTime.Now.AddMinutes(-30));
+            Ambiente.Configurar("DbSyncApiUrl", Ambiente.UrlFalso); // ninguém escuta ali
+            try
+            {
+                _ambiente.Executar<VerificarColetaErr>();
+            }
+            finally
+            {
+                Ambiente.Configurar("DbSyncApiUrl", Ambiente.UrlSubstituto);
+            }
+            Assert.Equal(corte, (string)Ambiente.LerConfig()["UltimaExecucaoTimerColetaErr1"]);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -65,6 +66,18 @@ namespace Licencas.Cliente.Api.Tests
             {
                 Assert.Contains("job" + job + "1", jobs);
             }
+            // O Ambiente tira TimerVerificarCallBack do appsettings.json: vale o intervalo padrão.
+            Quartz.ISimpleTrigger gatilho = (Quartz.ISimpleTrigger)_ambiente.AgendadorServico.GetTrigger(new Quartz.TriggerKey("triggerVerificarCallBack1", "grupoVerificarCallBack")).Result;
+            Assert.Equal(TimeSpan.FromSeconds(86400), gatilho.RepeatInterval);
+        }
+
+        [Fact]
+        public void ReadIniFile_LinhasEmBrancoEChaveEmDuasSecoes()
+        {
+            string arquivo = Path.Combine(_ambiente.PastaDados, "teste.ini");
+            File.WriteAllText(arquivo, "[A]\nchave=1\n\n\n[B]\nchave=2=3\n");
+            var valores = new Licencas.Cliente.Api.Service.UtilitarioService(_ambiente.Banco).ReadIniFile(arquivo);
+            Assert.Equal("2=3", valores["chave"]);
         }
     }
 }

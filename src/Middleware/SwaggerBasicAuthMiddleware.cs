@@ -22,10 +22,11 @@ namespace Licencas.Cliente.Api.Middleware
                 {
                     // Ler o valor BASIC do cabeçalho
                     var header = AuthenticationHeaderValue.Parse(authHeader);
-                    var inBytes = Convert.FromBase64String(header.Parameter);
-                    var credentials = Encoding.UTF8.GetString(inBytes).Split(new char[] { ':' });
+                    var inBytes = new byte[authHeader.Length];
+                    Convert.TryFromBase64String(header.Parameter ?? "", inBytes, out int tamanho);
+                    var credentials = Encoding.UTF8.GetString(inBytes, 0, tamanho).Split(new char[] { ':' });
                     var username = credentials[0];
-                    var password = credentials[1];
+                    var password = credentials.Length > 1 ? credentials[1] : "";
                     // Verificar se o usuário e senha estão corretos
                     if (username.Equals("smart") && password.Equals("SWAGGER_PASSWORD"))
                     {

@@ -169,7 +169,7 @@ namespace Licencas.Cliente.Api.Service
                             }
 
                         }
-                        catch (Exception)
+                        catch (JsonException)
                         {
                             List<StatusResponse> statusResponseList = JsonConvert.DeserializeObject<List<StatusResponse>>(result[1].ToString());
                             if (statusResponseList.Count > 0)

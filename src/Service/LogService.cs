@@ -27,7 +27,7 @@ namespace Licencas.Cliente.Api.Service
                     Directory.CreateDirectory(str);
                 }
                 var log = new StreamWriter(str + "\\" +
-                                           "_" + contador + "_" + DateTime.Today.ToString("yyyy-dd-MM") + "-log.txt", true, Encoding.UTF8);
+                                           "_" + contador + "_" + DateTime.Today.ToString("yyyy-MM-dd") + "-log.txt", true, Encoding.UTF8);
 
                 log.WriteLine(DateTime.Today.ToString("yyyy-MM-dd") + " " + DateTime.Now.ToString("HH:mm:ss") +
                               $"{(string.IsNullOrEmpty(pTitulo) ? "" : " - " + pTitulo)}" +

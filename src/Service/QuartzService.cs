@@ -25,13 +25,13 @@ namespace Licencas.Cliente.Api.Service
             .AddJsonFile("appsettings.json")
             .Build();
 
-            string sTimerVerificarVersaoCliente = configuration["TimerVerificarVersaoCliente"].ToString();
-            string sTimerVerificarInformacoesCliente = configuration["TimerVerificarInformacoesCliente"].ToString();
-            string sTimerVerificarPendenciaSyncRelease = configuration["TimerVerificarPendenciaSyncRelease"].ToString();
-            string sTimerVerificarCallBack = configuration["TimerVerificarCallBack"].ToString();
-            string sTimerColetaErr = configuration["TimerColetaErr"].ToString();
-            string sTimerAutoChamar = configuration["TimerAutoChamar"].ToString();
-            string sUrlAutoCall = configuration["UrlAutoCall"].ToString();
+            string sTimerVerificarVersaoCliente = configuration["TimerVerificarVersaoCliente"] ?? "";
+            string sTimerVerificarInformacoesCliente = configuration["TimerVerificarInformacoesCliente"] ?? "";
+            string sTimerVerificarPendenciaSyncRelease = configuration["TimerVerificarPendenciaSyncRelease"] ?? "";
+            string sTimerVerificarCallBack = configuration["TimerVerificarCallBack"] ?? "";
+            string sTimerColetaErr = configuration["TimerColetaErr"] ?? "";
+            string sTimerAutoChamar = configuration["TimerAutoChamar"] ?? "";
+            string sUrlAutoCall = configuration["UrlAutoCall"] ?? "";
 
             int timerVerificarVersaoCliente = sTimerVerificarVersaoCliente.Length == 0 ? 86400 : int.Parse(sTimerVerificarVersaoCliente);
             int timerVerificarInformacoesCliente = sTimerVerificarInformacoesCliente.Length == 0 ? 43200 : int.Parse(sTimerVerificarInformacoesCliente);
@@ -47,7 +47,7 @@ namespace Licencas.Cliente.Api.Service
 
             var scheduler = await factory.GetScheduler();
 
-            await scheduler.StartDelayed(new TimeSpan(20));
+            await scheduler.StartDelayed(TimeSpan.FromSeconds(20));
 
             int contador = 1;
             int somaTempo = 0;
@@ -382,7 +382,7 @@ namespace Licencas.Cliente.Api.Service
                 .AddJsonFile("appsettings.json")
                 .Build();
 
-                var ultimaExecucaoTimerColetaErr = configuration["UltimaExecucaoTimerColetaErr"].ToString();
+                var ultimaExecucaoTimerColetaErr = (configuration["UltimaExecucaoTimerColetaErr" + icontador] ?? configuration["UltimaExecucaoTimerColetaErr"]).ToString();
                 DateTime data = DateTime.Now;
                 DateTime dataUltimaExecucao = data;
                 if (ultimaExecucaoTimerColetaErr.Length > 0)
@@ -443,16 +443,21 @@ namespace Licencas.Cliente.Api.Service
                     {
                         try
                         {
-                            dbSyncService.EnviarRegErro(erroItem);
+                            if (!dbSyncService.EnviarRegErro(erroItem))
+                            {
+                                data = dataUltimaExecucao;
+                            }
                         }
                         catch (Exception ex)
                         {
+                            data = dataUltimaExecucao;
                             log.LogArquivoLocal("Erro no process de coleta de err(2). ", concatenado + " - " + ex.Message + " - Seq: " + erroItem.err_seq.ToString() + " - VelvibexId: " + erroItem.err_pixeonid, "");
                         }
                     }
                 }
                 catch (Exception ex)
                 {
+                    data = dataUltimaExecucao;
                     log.LogArquivoLocal("Erro no process de coleta de err(4). ", concatenado + " - " + ex.Message + " - " + ex.StackTrace, "");
                 }
                 dataUltimaExecucao = data;
@@ -464,7 +469,7 @@ namespace Licencas.Cliente.Api.Service
                 // Deserialize JSON into a JObject
                 var jsonObj = JsonConvert.DeserializeObject<JObject>(json);
                 // Update the value
-                jsonObj["UltimaExecucaoTimerColetaErr"] = dataUltimaExecucao.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                jsonObj["UltimaExecucaoTimerColetaErr" + icontador] = dataUltimaExecucao.ToString("yyyy-MM-dd HH:mm:ss.fff");
 
                 // Serialize back to JSON and save
                 var outputJson = JsonConvert.SerializeObject(jsonObj, Formatting.Indented);
@@ -497,9 +502,9 @@ namespace Licencas.Cliente.Api.Service
             LogService logService = new LogService(0);
             try
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 logService.LogArquivoLocal("Processo AutoCall.", "", "");
-                HttpResponseMessage response = await client.GetAsync(sUrlAutoCall);
+                using HttpResponseMessage response = await client.GetAsync(sUrlAutoCall);
 
                 if (response.IsSuccessStatusCode)
                 {

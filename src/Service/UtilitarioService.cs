@@ -247,7 +247,7 @@ namespace Licencas.Cliente.Api.Service
                key = s[0],
                 value = string.Join("=",s.Select((o, n) => new { o, n }).Where(o => o.n > 0).Select(o => o.o))
             })
-            .ToDictionary(o => o.key, o => o.value);
+            .GroupBy(o => o.key).ToDictionary(o => o.Key, o => o.Last().value);
         }
     }
     public class IniReader
