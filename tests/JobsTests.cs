@@ -6,6 +6,7 @@ using System.Text;
 using Licencas.Cliente.Api.Service;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Xunit;
 
 namespace Licencas.Cliente.Api.Tests
@@ -29,6 +30,20 @@ namespace Licencas.Cliente.Api.Tests
         {
             File.WriteAllText(Path.Combine(_ambiente.PastaDados, "componentes.json"), Componentes(nome, versao));
             File.WriteAllBytes(Path.Combine(_ambiente.PastaDados, "arquivos", nome), bytes);
+        }
+
+        // Roda o job com DbSyncApiUrl apontado para outro endereço e volta ao substituto.
+        private void ExecutarComDbSyncEm<TJob>(string url) where TJob : IJob
+        {
+            Ambiente.Configurar("DbSyncApiUrl", url);
+            try
+            {
+                _ambiente.Executar<TJob>();
+            }
+            finally
+            {
+                Ambiente.Configurar("DbSyncApiUrl", Ambiente.UrlSubstituto);
+            }
         }
 
         private DataRow[] Objetos() => _ambiente.Linhas("select gr_obj_nome, gr_obj_v, gr_obj_obj from gr_obj").Cast<DataRow>().ToArray();
@@ -70,15 +85,7 @@ namespace Licencas.Cliente.Api.Tests
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             }))
             {
-                Ambiente.Configurar("DbSyncApiUrl", Ambiente.UrlFalso);
-                try
-                {
-                    _ambiente.Executar<VerificarVersaoCliente>();
-                }
-                finally
-                {
-                    Ambiente.Configurar("DbSyncApiUrl", Ambiente.UrlSubstituto);
-                }
+                ExecutarComDbSyncEm<VerificarVersaoCliente>(Ambiente.UrlFalso);
                 Assert.Contains("/api/gerenciadorlicencas/v2/download", falso.Pedidos);
             }
             Assert.Empty(Objetos());
@@ -188,15 +195,7 @@ namespace Licencas.Cliente.Api.Tests
             string corte = DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss.fff");
             Ambiente.Configurar("UltimaExecucaoTimerColetaErr1", corte);
             Erro(3, DateTime.Now.AddMinutes(-30));
-            Ambiente.Configurar("DbSyncApiUrl", Ambiente.UrlFalso); // ninguém escuta ali
-            try
-            {
-                _ambiente.Executar<VerificarColetaErr>();
-            }
-            finally
-            {
-                Ambiente.Configurar("DbSyncApiUrl", Ambiente.UrlSubstituto);
-            }
+            ExecutarComDbSyncEm<VerificarColetaErr>(Ambiente.UrlFalso); // ninguém escuta ali
             Assert.Equal(corte, (string)Ambiente.LerConfig()["UltimaExecucaoTimerColetaErr1"]);
         }
 
