@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Builder;
 
 namespace Licencas.Cliente.Api.Middleware
 {
-    public static class QuartzExecMiddleare
+    public static class QuartzExecMiddleware
     {
         public static IApplicationBuilder QuartzStart(this IApplicationBuilder builder)
         {
