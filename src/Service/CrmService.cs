@@ -34,7 +34,7 @@ namespace Licencas.Cliente.Api.Service
 
             var resquest = _utilitarioService.requisicao(URL, "POST", "application/json", "*/*", _utilitarioService.Serializar(syncRequest), headers);
 
-            if (resquest[0].ToUpper().Equals("OK")) //Requisi鈹溍冣棆o funcionou
+            if (resquest[0].ToUpper().Equals("OK")) //Requisição funcionou
             {
                 try
                 {
