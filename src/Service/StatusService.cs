@@ -197,12 +197,7 @@ namespace Licencas.Cliente.Api.Service
                         {
                             GrPro grpro = new GrPro(dr);
 
-                            var concatenar = grpro.Concatenar();
-
-                            string diaMesEncriptado = string.Empty;
-                            string diaMesBase64 = string.Empty;
-
-                            diaMesBase64 = grpro.gr_pro_last;
+                            string diaMesBase64 = grpro.gr_pro_last;
                             var stAtualSalvo = DescriptografarOuPadrao(
                                                 grpro.gr_pro_st,
                                                 diaMesBase64,
@@ -463,12 +458,7 @@ namespace Licencas.Cliente.Api.Service
                     {
                         GrPro grpro = new GrPro(dr);
 
-                        var concatenar = grpro.Concatenar();
-
-                        string diaMesEncriptado = string.Empty;
-                        string diaMesBase64 = string.Empty;
-
-                        diaMesBase64 = grpro.gr_pro_last;
+                        string diaMesBase64 = grpro.gr_pro_last;
                         
                         grpro.gr_pro_cod = _encryptDecryptService.Descriptografar(grpro.gr_pro_cod, diaMesBase64);
                         grpro.gr_pro_vm = _encryptDecryptService.Descriptografar(grpro.gr_pro_vm, diaMesBase64);
@@ -588,7 +578,6 @@ namespace Licencas.Cliente.Api.Service
                             GrMod grMod = new GrMod(drModulo);
                             grMod.VelvibexId = _utilitarioService.GetVelvibexId();
                             string grMods = grMod.Concatenar();
-                            string diaMesEncriptado = string.Empty;
                             string diaMesBase64 = string.Empty;
                             if (_encryptDecryptService.HashValido(grMods, grMod.gr_mod_key))
                             {
@@ -646,7 +635,6 @@ namespace Licencas.Cliente.Api.Service
                             GrInt grInt = new GrInt(drInterface);
                             grInt.VelvibexId = _utilitarioService.GetVelvibexId();
                             string grInts = grInt.Concatenar();
-                            string diaMesEncriptado = string.Empty;
                             string diaMesBase64 = string.Empty;
                             if (_encryptDecryptService.HashValido(grInts, grInt.gr_int_key))
                             {
@@ -693,11 +681,7 @@ namespace Licencas.Cliente.Api.Service
             " from gr_pro where gr_pro_pixeonid='" + Sql(produtoItem.velvibexId) + "'";
             DataRow dr = _conexaoDBService.execConsulta(strComando);
             GrPro grpro = new GrPro(dr);
-            var concatenar = grpro.Concatenar();
-            string diaMesEncriptado = string.Empty;
-            string diaMesBase64 = string.Empty;
-
-            diaMesBase64 = grpro.gr_pro_last;
+            string diaMesBase64 = grpro.gr_pro_last;
             var status = _encryptDecryptService.Descriptografar(grpro.gr_pro_st, diaMesBase64);
 
             string statusRetornado = produtoItem.status;
