@@ -189,8 +189,7 @@ namespace Licencas.Cliente.Api.Service
             int icontador = dataMap.GetInt("contador");
             LogService log = new LogService(icontador);
             MultiConexao conexao = JsonConvert.DeserializeObject<MultiConexao>(sconexao);
-            string concatenado = string.Empty;
-            concatenado = conexao.RecuperarConcatenado();
+            string concatenado = conexao.RecuperarConcatenado();
             log.LogArquivoLocal("Iniciando Processo atualização arquivos conexoes. ", "Ini_lista_Conexoes", concatenado);
             try
             {
@@ -252,8 +251,7 @@ namespace Licencas.Cliente.Api.Service
             int icontador = dataMap.GetInt("contador");
             LogService log = new LogService(icontador);
             MultiConexao conexao = JsonConvert.DeserializeObject<MultiConexao>(sconexao);
-            string concatenado = string.Empty;
-            concatenado = conexao.RecuperarConcatenado();
+            string concatenado = conexao.RecuperarConcatenado();
             log.LogArquivoLocal("Iniciando Processo verificar informacoes de cliente conexoes. ", "Ini_lista_Conexoes", concatenado);
 
             try
@@ -283,8 +281,7 @@ namespace Licencas.Cliente.Api.Service
             int icontador = dataMap.GetInt("contador");
 
             MultiConexao conexao = JsonConvert.DeserializeObject<MultiConexao>(sconexao);
-            string concatenado = string.Empty;
-            concatenado = conexao.RecuperarConcatenado();
+            string concatenado = conexao.RecuperarConcatenado();
             LogService log = new LogService(icontador);
             try
             {
@@ -342,8 +339,7 @@ namespace Licencas.Cliente.Api.Service
             int icontador = dataMap.GetInt("contador");
 
             MultiConexao conexao = JsonConvert.DeserializeObject<MultiConexao>(sconexao);
-            string concatenado = string.Empty;
-            concatenado = conexao.RecuperarConcatenado();
+            string concatenado = conexao.RecuperarConcatenado();
             LogService log = new LogService(icontador);
             try
             {
@@ -372,8 +368,7 @@ namespace Licencas.Cliente.Api.Service
             int icontador = dataMap.GetInt("contador");
 
             MultiConexao conexao = JsonConvert.DeserializeObject<MultiConexao>(sconexao);
-            string concatenado = string.Empty;
-            concatenado = conexao.RecuperarConcatenado();
+            string concatenado = conexao.RecuperarConcatenado();
             LogService log = new LogService(icontador);
             try
             {
