@@ -33,10 +33,7 @@ namespace Licencas.Cliente.Api.Controller
                 {
                     ConexaoDBService conexaoDBService = new ConexaoDBService(item);
                     UtilitarioService utilitarioService = new UtilitarioService(conexaoDBService);
-                    AuthService authService = new AuthService(utilitarioService);
                     EncryptDecryptService encryptDecryptService = new EncryptDecryptService();
-                    DbSyncService dbSyncService = new DbSyncService(utilitarioService, authService, conexaoDBService, encryptDecryptService);
-                    CfgService cfgService = new CfgService(conexaoDBService);
                     StatusService statusService = new StatusService(conexaoDBService, encryptDecryptService, utilitarioService);
                     statusService.contador = i;
                     statusService.AtualizarStatusCliente(request);
@@ -68,9 +65,6 @@ namespace Licencas.Cliente.Api.Controller
                     ConexaoDBService conexaoDBService = new ConexaoDBService(item);
                     UtilitarioService utilitarioService = new UtilitarioService(conexaoDBService);
                     AuthService authService = new AuthService(utilitarioService);
-                    EncryptDecryptService encryptDecryptService = new EncryptDecryptService();
-                    DbSyncService dbSyncService = new DbSyncService(utilitarioService, authService, conexaoDBService, encryptDecryptService);
-                    CfgService cfgService = new CfgService(conexaoDBService);
                     LicenceService licenceService = new LicenceService(utilitarioService, authService, conexaoDBService);
                     licenceService.contador = i;
                     licenceService.Status(id_cliente);

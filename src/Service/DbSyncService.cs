@@ -113,13 +113,11 @@ namespace Licencas.Cliente.Api.Service
             gerenciadorLicencasDownload.pixeonid = pixeonid;
             gerenciadorLicencasDownload.clt_cod = clt_cod;
             gerenciadorLicencasDownload.versao = item.versao;
-            string[] result = new string[3];
-            result[1] = "";
             var endpoint = configuration["DbSyncApiUrl"].ToString() + "/api/gerenciadorlicencas/v2/download";
             var requestDados = new Dictionary<string, string>();
             requestDados.Add("Authorization", "Bearer " + _jwtResponse);
 
-            result = _utilitarioService.requisicao(endpoint, "POST", "application/json",
+            string[] result = _utilitarioService.requisicao(endpoint, "POST", "application/json",
                 "*/*", _utilitarioService.Serializar(gerenciadorLicencasDownload), requestDados);
             if (result[0].ToUpper().Equals("OK"))
             {
@@ -129,7 +127,6 @@ namespace Licencas.Cliente.Api.Service
                 {
                     System.IO.Directory.CreateDirectory(dirDownCompleto);
                 }
-                string strDirDown = dirDownCompleto;
                 var arquivo = CaminhoNaPasta(dirDownCompleto, item.nome);
                 var rF_getData = Encoding.Latin1.GetBytes(result[1]);
                 System.IO.File.WriteAllBytes(arquivo, rF_getData);
@@ -216,13 +213,9 @@ namespace Licencas.Cliente.Api.Service
                 }
                 foreach (DataRow dr in dtG.Tables[0].Rows)
                 {
-                    string strDirDown = dirDownCompleto;
                     var arquivo = CaminhoNaPasta(dirDownCompleto, dr["gr_obj_nome"].ToString());
-                    var tipo = dr["gr_obj_obj"].GetType();
                     var rF_getData = (byte[])dr["gr_obj_obj"];
                     System.IO.File.WriteAllBytes(arquivo, rF_getData);
-                    var valor = new System.IO.FileInfo(arquivo);
-
                 }
             }
             catch (System.Exception e3)

@@ -131,8 +131,6 @@ namespace Licencas.Cliente.Api.Service
                 string produto = Constantes.Smart;
 
                 AutenticarJwt(produto);
-                var builder = new ConfigurationBuilder().AddJsonFile("appsettings.json");
-                var configuration = builder.Build();
                 GrProCom grProCom = _grProComService.ObterConfiguracaoPorProduto(produto, Constantes.ambiente);
                 Cfg _cfg;
                 if (!velvibexId.Length.Equals(0))
@@ -160,7 +158,7 @@ namespace Licencas.Cliente.Api.Service
                         try
                         {
                             var settings = new JsonSerializerSettings();
-                            settings.Converters.Add(new NullToZeroConverter()); // Esse conversor vai converter null para 0 em long
+                            settings.Converters.Add(new NullToZeroConverter()); // Esse conversor vai converter null para 0 em int
 
                             StatusResponse statusResponse = JsonConvert.DeserializeObject<StatusResponse>(result[1].ToString(), settings);
                             if (statusResponse != null)
