@@ -128,10 +128,8 @@ namespace Licencas.Cliente.Api.Service
                 HttpWebResponse Response = (HttpWebResponse)Request.GetResponse();
 
                 // carrega a resposta da solicitação
-                using (WebResponse webResponse = Response)
+                using (Response)
                 {
-                    var httpResponse = (HttpWebResponse)webResponse;
-
                     // cria os objetos para leitura do Stream
                     using (Stream dataStream = Response.GetResponseStream())
                     using (var reader = new StreamReader(dataStream, Encoding.Latin1, false))
@@ -139,8 +137,8 @@ namespace Licencas.Cliente.Api.Service
                         // busca a resposta da conexão em um texto
                         XmlRetorno[0] = "ok";
                         XmlRetorno[1] = reader.ReadToEnd();
-                        XmlRetorno[2] = ((int)httpResponse.StatusCode).ToString();
-                        XmlRetorno[3] = (httpResponse.Headers["X-SHA256-Hash"] == null ? "" : httpResponse.Headers["X-SHA256-Hash"]);
+                        XmlRetorno[2] = ((int)Response.StatusCode).ToString();
+                        XmlRetorno[3] = (Response.Headers["X-SHA256-Hash"] == null ? "" : Response.Headers["X-SHA256-Hash"]);
                     }
                 }
 
